@@ -9,16 +9,19 @@ import os, sys, tty
 BLOCK = 128
 
 
+def checksum(text):
+    return sum(map(ord, text)) & 0xFFFF
+
+
 def packet(*tokens):
     text = "\t".join(("AUF",) + tokens) + "\t"
-    return (text + str(sum(map(ord, text)) & 0xFFFF) + "\n").encode("ascii")
+    return (text + str(checksum(text)) + "\n").encode("ascii")
 
 
 def answer(tokens, state):
     """Returns the packet that answers one received line's tokens, or None for no answer."""
     command = tokens[1] if len(tokens) > 2 else "?"
-    text = "\t".join(tokens[:-1]) + "\t"
-    if tokens[0] != "AUF" or not tokens[-1].isdigit() or sum(map(ord, text)) & 0xFFFF != int(tokens[-1]):
+    if tokens[0] != "AUF" or not tokens[-1].isdigit() or checksum("\t".join(tokens[:-1]) + "\t") != int(tokens[-1]):
         return packet(command, "ERR")
     files, arguments = state["files"], tokens[2:-1]
     if command == "STS" and arguments in (["ON"], ["OFF"]):
