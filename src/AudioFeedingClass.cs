@@ -186,7 +186,7 @@ namespace SyriLia
             string send = sb.ToString();
             ComPort.WriteLine(send);
 
-            Logging.WriteLen("Tx\t" + send);
+            Logging.WriteLine("Tx\t" + send);
         }
 
         private bool ReceivePacket(bool bCheckResponse)
@@ -256,12 +256,12 @@ namespace SyriLia
             if (bResult)
             {
                 response = Tokens;
-                Logging.WriteLen("Rx\t" + receive);
+                Logging.WriteLine("Rx\t" + receive);
             }
             else
             {
                 response = null;
-                Logging.WriteLen(ErrorMsg + "\t" + receive);
+                Logging.WriteLine(ErrorMsg + "\t" + receive);
             }
 
             return bResult;

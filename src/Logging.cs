@@ -8,7 +8,7 @@ namespace SyriLia
     /// </summary>
     static class Logging
     {
-        internal static void WriteLen(string Text)
+        internal static void WriteLine(string Text)
         {
             File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SyriLia.log"),
                 DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff") + "\t" + Text + Environment.NewLine);
