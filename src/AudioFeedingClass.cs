@@ -114,11 +114,11 @@ namespace SyriLia
                                     //進行度の表示
                                     ulong PerCent = ((ulong)WaveData.Count * 100 * 10 / FileSize + 5) / 10;
 
-                                    int PerCnetAvoidRound = (int)PerCent;
+                                    int PerCentValue = (int)PerCent;
 
-                                    if (ProgressBar.Value != PerCnetAvoidRound)
+                                    if (ProgressBar.Value != PerCentValue)
                                     {
-                                        ProgressBar.Value = PerCnetAvoidRound;
+                                        ProgressBar.Value = PerCentValue;
 
                                         var Cur = Cursor.Current;
 
