@@ -174,8 +174,7 @@ namespace SyriLia
             // appended. Example: a sum of 0x1_0234 is kept as 0x0234.
             for (int i = 0; i < sb.Length; i++)
             {
-                uint ch = sb[i];
-                CheckSum += ch;
+                CheckSum += sb[i];
                 CheckSum &= 0xFFFF;
             }
 
@@ -191,7 +190,7 @@ namespace SyriLia
 
         private bool ReceivePacket(bool bCheckResponse)
         {
-            return ReceivePacket(out string[] response, bCheckResponse);
+            return ReceivePacket(out _, bCheckResponse);
         }
 
         private bool ReceivePacket(out string[] response, bool bCheckResponse)
@@ -221,7 +220,7 @@ namespace SyriLia
                 }
 
                 //最後のパラメータはCheckSum
-                if (uint.TryParse(Tokens[Tokens.Length - 1].ToString(), out uint ReceiveCheckSum))
+                if (uint.TryParse(Tokens[Tokens.Length - 1], out uint ReceiveCheckSum))
                 {
                     bResult = (CheckSum == ReceiveCheckSum);
                 }
